@@ -1,0 +1,3 @@
+namespace PulseWidget.Models;
+
+public sealed record UserInfo(string Name, string Email);
