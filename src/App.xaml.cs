@@ -119,6 +119,7 @@ namespace PulseWidget
                 UserInfo user = await Client!.LoginAsync(email, password);
 
                 Settings.Email = user.Email;
+                Settings.UseJsonLogin = Client.SupportsJsonLogin;
                 Settings.RememberMe = rememberMe;
                 Settings.PasswordProtectedB64 = rememberMe ? AppSettingsStore.Protect(password) : "";
                 AppSettingsStore.Save(Settings);

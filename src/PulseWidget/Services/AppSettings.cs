@@ -31,7 +31,7 @@ public sealed class AppSettings
     /// <summary>Password protegida con DPAPI y codificada en Base64.</summary>
     public string PasswordProtectedB64 { get; set; } = "";
 
-    /// <summary>Modo de visualización: "normal" | "mini" | "tiny".</summary>
+    /// <summary>Modo de visualización: "normal" | "always" | "translucent".</summary>
     public string DisplayMode { get; set; } = "normal";
 
     /// <summary>Mostrar alertas (toasts) al superar horas de jornada o exceso de pausas.</summary>

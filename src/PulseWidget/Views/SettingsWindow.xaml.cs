@@ -56,6 +56,7 @@ public partial class SettingsWindow : Window
         var startupChanged = app.Settings.RunAtStartup != (StartupCheck.IsChecked ?? false);
 
         app.Settings.ServerUrl = url;
+        app.Settings.Email = EmailBox.Text.Trim();
         app.Settings.RememberMe = RememberCheck.IsChecked ?? false;
         app.Settings.CompactMode = CompactCheck.IsChecked ?? false;
         app.Settings.RunAtStartup = StartupCheck.IsChecked ?? false;
