@@ -21,10 +21,10 @@ public sealed class TrayIconService : IDisposable
         var menu = new ContextMenuStrip();
         menu.Items.Add("Mostrar/ocultar", null, (_, _) => ShowRequested?.Invoke());
         menu.Items.Add(new ToolStripSeparator());
-        AddClockItem(menu, "Entrada", "entrada");
-        AddClockItem(menu, "Pausa", "pausa");
-        AddClockItem(menu, "Reanudar", "reanudacion");
-        AddClockItem(menu, "Salida", "salida");
+        menu.Items.Add("Entrada", null, (_, _) => ClockRequested?.Invoke("entrada"));
+        menu.Items.Add("Pausa", null, (_, _) => ClockRequested?.Invoke("pausa"));
+        menu.Items.Add("Reanudar", null, (_, _) => ClockRequested?.Invoke("reanudacion"));
+        menu.Items.Add("Salida", null, (_, _) => ClockRequested?.Invoke("salida"));
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add("Cerrar Pulse", null, (_, _) => QuitRequested?.Invoke());
 
@@ -36,11 +36,6 @@ public sealed class TrayIconService : IDisposable
             Visible = true,
         };
         _icon.DoubleClick += (_, _) => ShowRequested?.Invoke();
-    }
-
-    private void AddClockItem(ContextMenuStrip menu, string title, string type)
-    {
-        menu.Items.Add(title, null, (_, _) => ClockRequested?.Invoke(type));
     }
 
     public void Notify(string title, string message, ToolTipIcon icon)
