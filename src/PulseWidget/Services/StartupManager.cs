@@ -21,12 +21,12 @@ public static class StartupManager
                 var exePath = Environment.ProcessPath;
                 if (!string.IsNullOrEmpty(exePath))
                 {
-                    key!.SetValue(ValueName, $"\"{exePath}\"");
+                    key.SetValue(ValueName, $"\"{exePath}\"");
                 }
             }
             else
             {
-                key!.DeleteValue(ValueName, throwOnMissingValue: false);
+                key.DeleteValue(ValueName, throwOnMissingValue: false);
             }
         }
         catch

@@ -31,7 +31,7 @@ public static class TimeZones
         {
             try
             {
-                return TimeZoneInfo.FindSystemTimeZoneById(windowsId!);
+                return TimeZoneInfo.FindSystemTimeZoneById(windowsId);
             }
             catch
             {
