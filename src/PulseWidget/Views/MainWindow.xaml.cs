@@ -163,8 +163,7 @@ public partial class MainWindow : Window
 
     private static TimeSpan GetTzOffset(TimeZoneInfo tz)
     {
-        var now = DateTimeOffset.Now;
-        return tz.GetUtcOffset(now.UtcDateTime);
+        return tz.GetUtcOffset(DateTime.UtcNow);
     }
 
     private void UpdateElapsedDisplay()
