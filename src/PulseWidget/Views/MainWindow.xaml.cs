@@ -215,7 +215,7 @@ public partial class MainWindow : Window
             button.Click += ClockButton_Click;
             ClockButtonsPanel.Children.Add(button);
 
-            var btn = new Button
+            var compactButton = new Button
             {
                 Content = title,
                 Tag = action,
@@ -226,8 +226,8 @@ public partial class MainWindow : Window
                 Margin = new Thickness(2, 0, 2, 0),
                 Style = (Style)FindResource("PillButton")
             };
-            btn.Click += CompactClockButton_Click;
-            CompactActionsWrap.Children.Add(btn);
+            compactButton.Click += CompactClockButton_Click;
+            CompactActionsWrap.Children.Add(compactButton);
         }
 
         if (ClockButtonsPanel.Children.Count == 0)
